@@ -163,7 +163,8 @@ namespace EdgeBrokerNMHostInProc
         /// <summary>
         /// Forwards a browser message to the helper that has the same index and relays the helper's
         /// reply back to the browser. If no helper with that index has connected yet, the request
-        /// is answered by nothing and only the deferral is completed.
+        /// waits for it; once the browser side is torn down, or the send fails, the request is
+        /// answered by nothing and only the deferral is completed.
         /// </summary>
         private async void OnAppServiceRequestReceived(AppServiceConnection sender, AppServiceRequestReceivedEventArgs args)
         {
@@ -181,13 +182,22 @@ namespace EdgeBrokerNMHostInProc
                     return;
                 }
                 AppServiceConnection brokerConnection;
-                if (!centennialConnections.TryGetValue(connectionIndex, out brokerConnection))
+                // The helper is launched on activation and may connect after this request arrives.
+                while (!centennialConnections.TryGetValue(connectionIndex, out brokerConnection))
                 {
-                    OutputDebugStringW("No broker connection found for index: " + connectionIndex);
-                    return;
+                    if (!appServiceDeferrals.ContainsKey(connectionIndex))
+                    {
+                        OutputDebugStringW("No broker connection found for index: " + connectionIndex);
+                        return;
+                    }
+                    await System.Threading.Tasks.Task.Delay(100);
                 }
                 AppServiceResponse brokerResponse = await brokerConnection.SendMessageAsync(args.Request.Message);
                 await args.Request.SendResponseAsync(brokerResponse.Message);
+            }
+            catch (System.Exception e)
+            {
+                OutputDebugStringW("OnAppServiceRequestReceived: " + e.ToString());
             }
             finally
             {
@@ -303,6 +313,10 @@ namespace EdgeBrokerNMHostInProc
                     return;
                 }
                 AppServiceResponse browserResponse = await browserConnection.SendMessageAsync(args.Request.Message);
+            }
+            catch (System.Exception e)
+            {
+                OutputDebugStringW("OnCentennialAppServiceRequestReceived: " + e.ToString());
             }
             finally
             {

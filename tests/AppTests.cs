@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using EdgeBrokerNMHostInProc;
 using Windows.ApplicationModel;
@@ -108,17 +109,33 @@ public class AppTests
     }
 
     [Fact]
-    public async Task BrowserMessageBeforeItsHelperConnectsIsAnsweredEmptyAndALaterHelperPairs()
+    public async Task BrowserMessageBeforeItsHelperConnectsWaitsForIt()
     {
         var browser = Browser();
 
-        var early = await Send(browser, "early");
+        var early = Send(browser, "early");
         var helper = Helper("late reply");
-        var late = await Send(browser, "late");
 
-        Assert.Null(early.Message);
-        Assert.Equal("late reply", late.Message["reply"]);
-        Assert.Equal(new[] { LogEntry(Connected), "message=late" }, helper.Log);
+        Assert.Equal("late reply", (await early).Message["reply"]);
+        Assert.Equal(new[] { LogEntry(Connected), "message=early" }, helper.Log);
+    }
+
+    [Fact]
+    public async Task BrowserMessageWithNoHelperToTakeItIsAnsweredEmpty()
+    {
+        // An exception that escapes App's async void handlers then ends the process, as on Windows.
+        SynchronizationContext.SetSynchronizationContext(null);
+        var cancelled = Browser();
+        var waiting = Send(cancelled, "early");
+        cancelled.BackgroundTask.Cancel(BackgroundTaskCancellationReason.Abort);
+        Assert.Null((await waiting).Message);
+        Helper();
+
+        var closedHelper = Helper();
+        closedHelper.Connection.Dispose();
+        var browser = Browser();
+
+        Assert.Null((await Send(browser, "to nobody")).Message);
     }
 
     [Fact]
