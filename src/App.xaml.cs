@@ -312,7 +312,7 @@ namespace EdgeBrokerNMHostInProc
                     OutputDebugStringW("OnCentennialAppServiceRequestReceived: No corresponding browser connection found for index: " + connectionIndex);
                     return;
                 }
-                AppServiceResponse browserResponse = await browserConnection.SendMessageAsync(args.Request.Message);
+                await browserConnection.SendMessageAsync(args.Request.Message);
             }
             catch (System.Exception e)
             {
@@ -462,7 +462,7 @@ namespace EdgeBrokerNMHostInProc
                 var request = new ValueSet();
                 request.Add("logmessage", logJson.ToString());
 
-                var brokerResponse = await brokerConnection.SendMessageAsync(request);
+                await brokerConnection.SendMessageAsync(request);
             }
             catch (System.Exception e)
             {
