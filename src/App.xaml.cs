@@ -67,9 +67,8 @@ namespace EdgeBrokerNMHostInProc
 
             // Only app service activations are handled. Any other trigger takes no deferral and
             // launches no helper.
-            if (taskInstance.TriggerDetails is AppServiceTriggerDetails)
+            if (taskInstance.TriggerDetails is AppServiceTriggerDetails appService)
             {
-                AppServiceTriggerDetails appService = taskInstance.TriggerDetails as AppServiceTriggerDetails;
                 // A caller from this same package is taken to be the desktop helper. Any other
                 // caller is treated as a browser extension connection.
                 if (appService.CallerPackageFamilyName == Package.Current.Id.FamilyName)
