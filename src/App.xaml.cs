@@ -60,7 +60,7 @@ namespace EdgeBrokerNMHostInProc
         /// <param name="args">Details about the background activation.</param>
         protected override async void OnBackgroundActivated(BackgroundActivatedEventArgs args)
         {
-                OutputDebugStringW("Enter OnBackgroundActivated");
+            OutputDebugStringW("Enter OnBackgroundActivated");
             base.OnBackgroundActivated(args);
 
             IBackgroundTaskInstance taskInstance = args.TaskInstance;
@@ -135,7 +135,7 @@ namespace EdgeBrokerNMHostInProc
                             {
                                 OutputDebugStringW("OnBackgroundActivated: ConcurrentDictionary::TryAdd failed for browser connection.");
                                 return;
-                            };
+                            }
                         }
                         catch (System.Exception e)
                         {
